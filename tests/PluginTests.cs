@@ -86,8 +86,9 @@ public class PluginTests
     public void DrawsIntegralSign()
     {
         MathControl mc = new MathControl(Converter.ToTerms("xcint(x^2,x)"), plugin);
-        Assert.Equal(32, mc.Height);
         Bitmap bitmap = Paint(mc);
+        float d = Graphics.FromImage(bitmap).MeasureString("d", mc.Font).Width;
+        Assert.Equal(new Size((int)System.Math.Round(mc.mem[2].Size.Width + mc.mem[3].Size.Width + 11 + d), 32), mc.Size);
         Assert.True(Enumerable.Range(0, mc.Height).Count(y => bitmap.GetPixel(5, y).R < 128) >= 20);
     }
 

@@ -107,12 +107,12 @@ namespace SMath.Manager
     public static class Converter
     {
         /// <summary>
-        /// Binding strength: = 1, + - 2, * / and unary minus 3, ^ 4, operands and functions 9.
+        /// Binding strength: = 1, + - and unary minus 2, * / 3, ^ 4, operands and functions 9.
         /// </summary>
         internal static int Prec(Term t)
         {
             if (t.Type != TermType.Operator) return 9;
-            return t.ChildCount == 1 ? 3 : ("=+-*/^".IndexOf(t.Text) + 1) / 2 + 1;
+            return t.ChildCount == 1 ? 2 : ("=+-*/^".IndexOf(t.Text, StringComparison.Ordinal) + 1) / 2 + 1;
         }
 
         /// <summary>
@@ -182,7 +182,7 @@ namespace SMath.Manager
             void Expr(int min)
             {
                 Unary();
-                while (Peek != '\0' && "=+-*/^".IndexOf(Peek) >= 0)
+                while ("=+-*/^".IndexOf(Peek) >= 0)
                 {
                     Term op = new Term(Peek.ToString(), TermType.Operator, 2);
                     if (Prec(op) < min) return;
