@@ -81,7 +81,7 @@ namespace SMath.Control
             for (int k = 0; k < args.Length; k++)
             {
                 if (k > 0) row.Add(t.Type == TermType.Function ? GlobalParams.ArgumentsSeparator.ToString() : t.Text);
-                bool grouped = t.Type == TermType.Operator && Converter.Grouped(t, Converter.Prec(Terms[args[k]]), k == args.Length - 1);
+                bool grouped = Converter.Grouped(t, Converter.Prec(Terms[args[k]]), k == args.Length - 1);
                 if (grouped) row.Add("(");
                 row.Add(args[k]);
                 if (grouped) row.Add(")");

@@ -116,12 +116,12 @@ namespace SMath.Manager
         }
 
         /// <summary>
-        /// Whether an argument of strength childPrec needs brackets as the left or right argument of op.
+        /// Whether an argument of strength childPrec needs brackets as the left or right argument of an operator.
         /// </summary>
         internal static bool Grouped(Term op, int childPrec, bool right)
         {
             int p = Prec(op);
-            return childPrec < p || childPrec == p && (right ? op.Text != "+" && op.Text != "*" : op.Text == "^");
+            return op.Type == TermType.Operator && (childPrec < p || childPrec == p && (right ? op.Text != "+" && op.Text != "*" : op.Text == "^"));
         }
 
         public static Term[] ToTerms(string text)
@@ -138,7 +138,7 @@ namespace SMath.Manager
                 for (int k = t.ChildCount - 1; k >= 0; k--)
                 {
                     KeyValuePair<string, int> a = stack.Pop();
-                    args[k] = t.Type == TermType.Operator && Grouped(t, a.Value, k == t.ChildCount - 1) ? "{" + a.Key + "}" : a.Key;
+                    args[k] = Grouped(t, a.Value, k == t.ChildCount - 1) ? "{" + a.Key + "}" : a.Key;
                 }
 
                 string s = t.Text;
