@@ -28,9 +28,10 @@ static class Program
             {
                 if (define > 0)
                 {
+                    string name = region.Substring(0, define);
                     Term[] value = Decision.Preprocessing(Converter.ToTerms(region.Substring(define + 2)), ref store);
-                    store.Add(region.Substring(0, define), value);
-                    shown.Add(Converter.ToTerms(region.Substring(0, define)).Concat(value).Concat(new[] { new Term(":=", TermType.Operator, 2) }).ToArray());
+                    store.Add(name, value);
+                    shown.Add(Joined(Converter.ToTerms(name), value, ":="));
                     continue;
                 }
                 terms = Converter.ToTerms(region);
@@ -40,7 +41,7 @@ static class Program
                     && ((IPluginLowLevelEvaluation)plugin).ExpressionEvaluation(root, Arguments(terms), ref store, ref result))
                 {
                     Console.WriteLine(region + " = " + Converter.ToString(result));
-                    terms = terms.Concat(result).Concat(new[] { new Term("=", TermType.Operator, 2) }).ToArray();
+                    terms = Joined(terms, result, "=");
                 }
                 shown.Add(terms);
             }
@@ -56,6 +57,12 @@ static class Program
         foreach (Term[] terms in shown) panel.Controls.Add(new MathControl(terms, (IPluginControlDrawing)plugin));
         form.Controls.Add(panel);
         Application.Run(form);
+    }
+
+    /// <summary>The postfix terms of "left sign right".</summary>
+    static Term[] Joined(Term[] left, Term[] right, string sign)
+    {
+        return left.Concat(right).Concat(new[] { new Term(sign, TermType.Operator, 2) }).ToArray();
     }
 
     /// <summary>The arguments of the root term, split from the postfix terms before it.</summary>

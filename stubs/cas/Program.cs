@@ -11,9 +11,10 @@ static class Program
     static void Main(string[] args)
     {
         string dir = Path.GetDirectoryName(args[0]);
-        string command = File.ReadAllText(Path.Combine(dir, "cas.txt"));
+        string input = Path.Combine(dir, "cas.txt");
+        string command = File.ReadAllText(input);
 
-        ProcessStartInfo info = new ProcessStartInfo("giac", "\"" + Path.Combine(dir, "cas.txt") + "\"");
+        ProcessStartInfo info = new ProcessStartInfo("giac", "\"" + input + "\"");
         info.UseShellExecute = false;
         info.RedirectStandardOutput = true;
         info.RedirectStandardError = true;
