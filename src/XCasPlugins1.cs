@@ -132,9 +132,9 @@ namespace XCasPlugins1
 
             process.StartInfo.FileName = fileExe;
             // The output directory is quoted so a path with spaces reaches cas.exe as one
-            // argument, and "2" is appended straight after the closing quote with no space between
-            // them.
-            process.StartInfo.Arguments = "\"" + currentDir + "\"" + 2;
+            // argument; its trailing separator is dropped so it can't escape the closing quote, and
+            // "2" follows as a second argument.
+            process.StartInfo.Arguments = "\"" + currentDir.TrimEnd(Path.DirectorySeparatorChar) + "\" " + 2;
 
             if (!process.Start()) return false; // run external xcas process
 
@@ -151,12 +151,14 @@ namespace XCasPlugins1
                     // The process is killed only on timeout; on success it is left to exit on its
                     // own.
                     if (!process.HasExited) process.Kill();
+                    process.Close();
                     return false;
                 }
 
                 System.Threading.Thread.Sleep(interval);
             }
 
+            process.Close();
             return true;
         }
 
@@ -380,7 +382,8 @@ namespace XCasPlugins1
             {
                 if (mc.Terms[mc.Inc].Text == xcInt && mc.Terms[mc.Inc].ChildCount == 2)
                 {
-                    Graphics gr = Graphics.FromImage(new Bitmap(1, 1));
+                    Bitmap bmp = new Bitmap(1, 1);
+                    Graphics gr = Graphics.FromImage(bmp);
                     // Height of the whole integral is the tallest of the two arguments, with at
                     // least 32 so the integral sign drawn later fits.
                     short line = (short)Math.Max(Math.Max(mc.finish[mc.finishNum - 2].Center, mc.finish[mc.finishNum - 1].Center) + Math.Max(mc.finish[mc.finishNum - 2].Size.Height - mc.finish[mc.finishNum - 2].Center, mc.finish[mc.finishNum - 1].Size.Height - mc.finish[mc.finishNum - 1].Center), 32);
@@ -394,10 +397,13 @@ namespace XCasPlugins1
                         new Point(11, h - mc.finish[mc.finishNum - 2].Center), 
                         new Point(Convert.ToInt16(mc.finish[mc.finishNum - 2].Size.Width + 11 + gr.MeasureString("d", mc.Font).Width), h - mc.finish[mc.finishNum - 1].Center)
                     }, mc.Inc, h);
+                    gr.Dispose();
+                    bmp.Dispose();
                 }
                 else if (mc.Terms[mc.Inc].Text == xcLimit && mc.Terms[mc.Inc].ChildCount == 3)
                 {   // a->0  f(a/b)
-                    Graphics gr = Graphics.FromImage(new Bitmap(1, 1));
+                    Bitmap bmp = new Bitmap(1, 1);
+                    Graphics gr = Graphics.FromImage(bmp);
 
                     short dt = 12; // width displ font to last arg
                     int lim = (int)gr.MeasureString("lim", mc.Font).Height; // 'lim' is for size
@@ -408,7 +414,7 @@ namespace XCasPlugins1
                     // then three args
                     short line = (short)(Math.Max(mc.finish[mc.finishNum - 3].Center, lim / 2) + Math.Max(mc.finish[mc.finishNum - 3].Size.Height - mc.finish[mc.finishNum - 3].Center, Math.Max(mc.finish[mc.finishNum - 2].Center, mc.finish[mc.finishNum - 1].Center) + Math.Max(mc.finish[mc.finishNum - 2].Size.Height - mc.finish[mc.finishNum - 2].Center, mc.finish[mc.finishNum - 1].Size.Height - mc.finish[mc.finishNum - 1].Center) + lim / 2 - 3));
 
-                    short w = (short)(pw + mc.finish[mc.finishNum - 3].Size.Width);
+                    short w = (short)(Math.Max(pw, fd) + mc.finish[mc.finishNum - 3].Size.Width);
                     short h = (short)mc.finish[mc.finishNum - 3].Center;
 
                     // The limit block is at least as wide as the word "lim" drawn above its
@@ -422,6 +428,8 @@ namespace XCasPlugins1
                     int pw_6 = h - 3 + lim / 2 + Math.Max(mc.finish[mc.finishNum - 2].Center, mc.finish[mc.finishNum - 1].Center) - mc.finish[mc.finishNum - 1].Center;
 
                     mc.DrawWizard(w, line, new Point[] { new Point(pw_1, pw_2), new Point(pw_3, pw_4), new Point(pw_5, pw_6) }, mc.Inc, h);
+                    gr.Dispose();
+                    bmp.Dispose();
                 }
                 else return false;
             }

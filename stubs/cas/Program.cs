@@ -7,10 +7,10 @@ using System.Linq;
 
 static class Program
 {
-    // The plug-in passes its folder with "2" appended.
+    // The plug-in passes its folder, then "2".
     static void Main(string[] args)
     {
-        string dir = Path.GetDirectoryName(args[0]);
+        string dir = args[0];
         string input = Path.Combine(dir, "cas.txt");
         string command = File.ReadAllText(input);
 
