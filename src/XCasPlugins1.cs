@@ -386,17 +386,17 @@ namespace XCasPlugins1
                     Graphics gr = Graphics.FromImage(bmp);
                     // Height of the whole integral is the tallest of the two arguments, with at
                     // least 32 so the integral sign drawn later fits.
-                    short line = (short)Math.Max(Math.Max(mc.finish[mc.finishNum - 2].Center, mc.finish[mc.finishNum - 1].Center) + Math.Max(mc.finish[mc.finishNum - 2].Size.Height - mc.finish[mc.finishNum - 2].Center, mc.finish[mc.finishNum - 1].Size.Height - mc.finish[mc.finishNum - 1].Center), 32);
+                    short height = (short)Math.Max(Math.Max(mc.finish[mc.finishNum - 2].Center, mc.finish[mc.finishNum - 1].Center) + Math.Max(mc.finish[mc.finishNum - 2].Size.Height - mc.finish[mc.finishNum - 2].Center, mc.finish[mc.finishNum - 1].Size.Height - mc.finish[mc.finishNum - 1].Center), 32);
 
                     //            dt f(t) --- dt
                     short w = Convert.ToInt16(mc.finish[mc.finishNum - 1].Size.Width + mc.finish[mc.finishNum - 2].Size.Width + 11 + gr.MeasureString("d", mc.Font).Width);
                     // The baseline sits at the larger center of the two arguments, with at least
                     // 16.
-                    short h = (short)Math.Max(Math.Max(mc.finish[mc.finishNum - 1].Center, mc.finish[mc.finishNum - 2].Center), 16);
-                    mc.DrawWizard(w, line, new Point[] { 
-                        new Point(11, h - mc.finish[mc.finishNum - 2].Center), 
-                        new Point(Convert.ToInt16(mc.finish[mc.finishNum - 2].Size.Width + 11 + gr.MeasureString("d", mc.Font).Width), h - mc.finish[mc.finishNum - 1].Center)
-                    }, mc.Inc, h);
+                    short center = (short)Math.Max(Math.Max(mc.finish[mc.finishNum - 1].Center, mc.finish[mc.finishNum - 2].Center), 16);
+                    mc.DrawWizard(w, height, new Point[] { 
+                        new Point(11, center - mc.finish[mc.finishNum - 2].Center), 
+                        new Point(Convert.ToInt16(mc.finish[mc.finishNum - 2].Size.Width + 11 + gr.MeasureString("d", mc.Font).Width), center - mc.finish[mc.finishNum - 1].Center)
+                    }, mc.Inc, center);
                     gr.Dispose();
                     bmp.Dispose();
                 }
@@ -405,29 +405,29 @@ namespace XCasPlugins1
                     Bitmap bmp = new Bitmap(1, 1);
                     Graphics gr = Graphics.FromImage(bmp);
 
-                    short dt = 12; // width displ font to last arg
-                    int lim = (int)gr.MeasureString("lim", mc.Font).Height; // 'lim' is for size
-                    int fd = (int)gr.MeasureString("lim", mc.Font).Width; // 'lim' size
+                    short arrowGap = 12; // room for the arrow between the variable and the limit point
+                    int limHeight = (int)gr.MeasureString("lim", mc.Font).Height; // 'lim' is for size
+                    int limWidth = (int)gr.MeasureString("lim", mc.Font).Width; // 'lim' size
 
-                    int pw = mc.finish[mc.finishNum - 2].Size.Width + dt + mc.finish[mc.finishNum - 1].Size.Width; // when 2 arguments
+                    int lowerWidth = mc.finish[mc.finishNum - 2].Size.Width + arrowGap + mc.finish[mc.finishNum - 1].Size.Width; // variable, arrow and limit point
 
                     // then three args
-                    short line = (short)(Math.Max(mc.finish[mc.finishNum - 3].Center, lim / 2) + Math.Max(mc.finish[mc.finishNum - 3].Size.Height - mc.finish[mc.finishNum - 3].Center, Math.Max(mc.finish[mc.finishNum - 2].Center, mc.finish[mc.finishNum - 1].Center) + Math.Max(mc.finish[mc.finishNum - 2].Size.Height - mc.finish[mc.finishNum - 2].Center, mc.finish[mc.finishNum - 1].Size.Height - mc.finish[mc.finishNum - 1].Center) + lim / 2 - 3));
+                    short height = (short)(Math.Max(mc.finish[mc.finishNum - 3].Center, limHeight / 2) + Math.Max(mc.finish[mc.finishNum - 3].Size.Height - mc.finish[mc.finishNum - 3].Center, Math.Max(mc.finish[mc.finishNum - 2].Center, mc.finish[mc.finishNum - 1].Center) + Math.Max(mc.finish[mc.finishNum - 2].Size.Height - mc.finish[mc.finishNum - 2].Center, mc.finish[mc.finishNum - 1].Size.Height - mc.finish[mc.finishNum - 1].Center) + limHeight / 2 - 3));
 
-                    short w = (short)(Math.Max(pw, fd) + mc.finish[mc.finishNum - 3].Size.Width);
-                    short h = (short)mc.finish[mc.finishNum - 3].Center;
+                    short w = (short)(Math.Max(lowerWidth, limWidth) + mc.finish[mc.finishNum - 3].Size.Width);
+                    short center = (short)mc.finish[mc.finishNum - 3].Center;
 
-                    // The limit block is at least as wide as the word "lim" drawn above its
-                    // arguments.
-                    int pw_1 = Math.Max(pw, fd); // one of args for 'width'
-                    int pw_2 = 0;
-                    // pw / 2 - pw / 2 is always 0, so the first argument starts at the left edge.
-                    short pw_3 = Convert.ToInt16(pw / 2 - pw / 2);
-                    int pw_4 = h - 3 + lim / 2 + Math.Max(mc.finish[mc.finishNum - 2].Center, mc.finish[mc.finishNum - 1].Center) - mc.finish[mc.finishNum - 2].Center;
-                    int pw_5 = pw_3 + mc.finish[mc.finishNum - 2].Size.Width + dt;
-                    int pw_6 = h - 3 + lim / 2 + Math.Max(mc.finish[mc.finishNum - 2].Center, mc.finish[mc.finishNum - 1].Center) - mc.finish[mc.finishNum - 1].Center;
+                    // f starts right of the wider of the word "lim" and the row under it.
+                    int fX = Math.Max(lowerWidth, limWidth);
+                    int fY = 0;
+                    // lowerWidth / 2 - lowerWidth / 2 is always 0, so the variable starts at the left
+                    // edge.
+                    int variableX = lowerWidth / 2 - lowerWidth / 2;
+                    int variableY = center - 3 + limHeight / 2 + Math.Max(mc.finish[mc.finishNum - 2].Center, mc.finish[mc.finishNum - 1].Center) - mc.finish[mc.finishNum - 2].Center;
+                    int pointX = variableX + mc.finish[mc.finishNum - 2].Size.Width + arrowGap;
+                    int pointY = center - 3 + limHeight / 2 + Math.Max(mc.finish[mc.finishNum - 2].Center, mc.finish[mc.finishNum - 1].Center) - mc.finish[mc.finishNum - 1].Center;
 
-                    mc.DrawWizard(w, line, new Point[] { new Point(pw_1, pw_2), new Point(pw_3, pw_4), new Point(pw_5, pw_6) }, mc.Inc, h);
+                    mc.DrawWizard(w, height, new Point[] { new Point(fX, fY), new Point(variableX, variableY), new Point(pointX, pointY) }, mc.Inc, center);
                     gr.Dispose();
                     bmp.Dispose();
                 }
@@ -447,21 +447,21 @@ namespace XCasPlugins1
             {
                 if (mc.mem[mc.Inc].Text == xcInt && mc.mem[mc.Inc].pm.Length == 2)
                 {
-                    int as_ = 5;
+                    int signX = 5;
                     // The integral sign's top is placed 12 pixels above the integrand's center,
                     // relative to the function's own top and never from a negative absolute
                     // position.
-                    int dt = Math.Max(mc.mem[mc.mem[mc.Inc].pm[1]].Location.Y + mc.mem[mc.mem[mc.Inc].pm[1]].Center - 12, 0) - mc.mem[mc.Inc].Location.Y;
+                    int signTop = Math.Max(mc.mem[mc.mem[mc.Inc].pm[1]].Location.Y + mc.mem[mc.mem[mc.Inc].pm[1]].Center - 12, 0) - mc.mem[mc.Inc].Location.Y;
 
                     // Seven short segments trace the integral sign: a hook at the top, a 24 pixel
                     // stem, and a hook at the bottom.
-                    mc.CustomLineDrawing(e, mc.curLineClr, as_ + 3, dt, as_ + 4, dt + 2, mc.Inc);
-                    mc.CustomLineDrawing(e, mc.curLineClr, as_ + 1, dt, as_ + 3, dt, mc.Inc);
-                    mc.CustomLineDrawing(e, mc.curLineClr, as_ + 1, dt, as_, dt + 1, mc.Inc);
-                    mc.CustomLineDrawing(e, mc.curLineClr, as_, dt + 1, as_, dt + 24, mc.Inc);
-                    mc.CustomLineDrawing(e, mc.curLineClr, as_, dt + 24, as_ - 1, dt + 25, mc.Inc);
-                    mc.CustomLineDrawing(e, mc.curLineClr, as_ - 1, dt + 25, as_ - 3, dt + 25, mc.Inc);
-                    mc.CustomLineDrawing(e, mc.curLineClr, as_ - 3, dt + 25, as_ - 4, dt + 23, mc.Inc);
+                    mc.CustomLineDrawing(e, mc.curLineClr, signX + 3, signTop, signX + 4, signTop + 2, mc.Inc);
+                    mc.CustomLineDrawing(e, mc.curLineClr, signX + 1, signTop, signX + 3, signTop, mc.Inc);
+                    mc.CustomLineDrawing(e, mc.curLineClr, signX + 1, signTop, signX, signTop + 1, mc.Inc);
+                    mc.CustomLineDrawing(e, mc.curLineClr, signX, signTop + 1, signX, signTop + 24, mc.Inc);
+                    mc.CustomLineDrawing(e, mc.curLineClr, signX, signTop + 24, signX - 1, signTop + 25, mc.Inc);
+                    mc.CustomLineDrawing(e, mc.curLineClr, signX - 1, signTop + 25, signX - 3, signTop + 25, mc.Inc);
+                    mc.CustomLineDrawing(e, mc.curLineClr, signX - 3, signTop + 25, signX - 4, signTop + 23, mc.Inc);
 
                     // symbol 'd'
                     mc.CustomStringDrawing
@@ -477,14 +477,14 @@ namespace XCasPlugins1
                             mc.mem[mc.Inc].Center - (int)e.Graphics.MeasureString("lim", mc.Font).Height / 2, mc.Inc);
 
                     // display '->'
-                    int lim_ = mc.mem[mc.mem[mc.Inc].pm[1]].Location.Y + mc.mem[mc.mem[mc.Inc].pm[1]].Center - mc.mem[mc.Inc].Location.Y; // line height
-                    int lim_1 = mc.mem[mc.mem[mc.Inc].pm[1]].Location.X + mc.mem[mc.mem[mc.Inc].pm[1]].Size.Width - mc.mem[mc.Inc].Location.X;
+                    int arrowY = mc.mem[mc.mem[mc.Inc].pm[1]].Location.Y + mc.mem[mc.mem[mc.Inc].pm[1]].Center - mc.mem[mc.Inc].Location.Y; // the variable's center line
+                    int arrowX = mc.mem[mc.mem[mc.Inc].pm[1]].Location.X + mc.mem[mc.mem[mc.Inc].pm[1]].Size.Width - mc.mem[mc.Inc].Location.X;
 
                     // Draws an arrow 8 pixels long just right of the variable, with two 3 pixel
                     // head strokes meeting at its tip.
-                    mc.CustomLineDrawing(e, mc.curLineClr, lim_1 + 1, lim_, lim_1 + 9, lim_, mc.Inc); // line
-                    mc.CustomLineDrawing(e, mc.curLineClr, lim_1 + 6, lim_ + 3, lim_1 + 9, lim_, mc.Inc);
-                    mc.CustomLineDrawing(e, mc.curLineClr, lim_1 + 6, lim_ - 3, lim_1 + 9, lim_, mc.Inc);
+                    mc.CustomLineDrawing(e, mc.curLineClr, arrowX + 1, arrowY, arrowX + 9, arrowY, mc.Inc); // line
+                    mc.CustomLineDrawing(e, mc.curLineClr, arrowX + 6, arrowY + 3, arrowX + 9, arrowY, mc.Inc);
+                    mc.CustomLineDrawing(e, mc.curLineClr, arrowX + 6, arrowY - 3, arrowX + 9, arrowY, mc.Inc);
                 }
                 else return false;
             }
