@@ -53,7 +53,6 @@ namespace XCasPlugins1
 
             // remove line breaks
             n = result.IndexOf("\r\n");
-            n = result.IndexOf("\r\n");
 
             // Every "\r\n" is removed, so an answer spread over several lines becomes one line;
             // lone "\n" or "\r" characters are kept.
@@ -92,7 +91,7 @@ namespace XCasPlugins1
 
                     do
                     {
-                        count = fStream.Read(buf, 0, 10240);
+                        count = fStream.Read(buf, 0, buf.Length);
                         if (count > 0)
                             sb.Append(System.Text.Encoding.UTF8.GetChars(buf, 0, count));
                     }
@@ -229,25 +228,25 @@ namespace XCasPlugins1
 
         public Term[] CommonFunction(string name, Term[][] args)
         {   // other function to call
-            string s = name + "(";
+            string command = name + "(";
             // Builds one call such as "int(f,x);" from all arguments in order; with no arguments
             // it gives "int();".
             for (int i = 0; i < args.Length; i++)
             {
-                s = s + FormatInput(args[i]) + ",";
+                command = command + FormatInput(args[i]) + ",";
             }
-            s = s.TrimEnd(',') + ");";
+            command = command.TrimEnd(',') + ");";
 
-            WriteToFile(s);
+            WriteToFile(command);
 
-            string ss;
-            if (!RunXCas(out ss)) throw new EvaluationException(Error.Unexpected);
+            string answer;
+            if (!RunXCas(out answer)) throw new EvaluationException(Error.Unexpected);
 
             // An answer that begins with "undef" is reported as an evaluation error rather than
             // turned into terms.
-            if (ss.IndexOf("undef") == 0) throw new EvaluationException(Error.Unexpected);
+            if (answer.IndexOf("undef") == 0) throw new EvaluationException(Error.Unexpected);
 
-            return FormatOutput(ss);
+            return FormatOutput(answer);
         }
     }
 
@@ -300,7 +299,7 @@ namespace XCasPlugins1
         {
             if (root.Type != TermType.Function) return false;
 
-            // inegration terms with expressions handling
+            // integration terms with expressions handling
             if (root.Text == xcInt && root.ChildCount == 2)
             {
                 // The last term of the second argument must be a non-numeric operand, that is, a
