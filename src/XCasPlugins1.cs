@@ -410,7 +410,8 @@ namespace XCasPlugins1
 
                     int lowerWidth = mc.finish[mc.finishNum - 2].Size.Width + arrowGap + mc.finish[mc.finishNum - 1].Size.Width; // variable, arrow and limit point
 
-                    // then three args
+                    // Above the center: f or half of 'lim'; below it: f, or the rest of 'lim' and the row
+                    // under it.
                     short height = (short)(Math.Max(mc.finish[mc.finishNum - 3].Center, limHeight / 2) + Math.Max(mc.finish[mc.finishNum - 3].Size.Height - mc.finish[mc.finishNum - 3].Center, Math.Max(mc.finish[mc.finishNum - 2].Center, mc.finish[mc.finishNum - 1].Center) + Math.Max(mc.finish[mc.finishNum - 2].Size.Height - mc.finish[mc.finishNum - 2].Center, mc.finish[mc.finishNum - 1].Size.Height - mc.finish[mc.finishNum - 1].Center) + limHeight / 2 - 3));
 
                     short w = (short)(Math.Max(lowerWidth, limWidth) + mc.finish[mc.finishNum - 3].Size.Width);
