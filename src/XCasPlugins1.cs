@@ -414,11 +414,11 @@ namespace XCasPlugins1
                     // under it.
                     short height = (short)(Math.Max(mc.finish[mc.finishNum - 3].Center, limHeight / 2) + Math.Max(mc.finish[mc.finishNum - 3].Size.Height - mc.finish[mc.finishNum - 3].Center, Math.Max(mc.finish[mc.finishNum - 2].Center, mc.finish[mc.finishNum - 1].Center) + Math.Max(mc.finish[mc.finishNum - 2].Size.Height - mc.finish[mc.finishNum - 2].Center, mc.finish[mc.finishNum - 1].Size.Height - mc.finish[mc.finishNum - 1].Center) + limHeight / 2 - 3));
 
-                    short w = (short)(Math.Max(lowerWidth, limWidth) + mc.finish[mc.finishNum - 3].Size.Width);
-                    short center = (short)mc.finish[mc.finishNum - 3].Center;
-
                     // f starts right of the wider of the word "lim" and the row under it.
                     int fX = Math.Max(lowerWidth, limWidth);
+                    short w = (short)(fX + mc.finish[mc.finishNum - 3].Size.Width);
+                    short center = (short)mc.finish[mc.finishNum - 3].Center;
+
                     int fY = 0;
                     // lowerWidth / 2 - lowerWidth / 2 is always 0, so the variable starts at the left
                     // edge.
